@@ -1,0 +1,11 @@
+namespace Timbrature
+{
+    public interface IGeolocator
+    {
+        /// <summary>
+        /// Reports whether location is turned on.
+        /// </summary>
+        bool isGeolocationEnabled();
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace Timbrature
+{
+    public interface ILocSettings
+    {
+        /// <summary>
+        /// Opens the device location settings.
+        /// </summary>
+        void OpenSettings();
+    }
+}

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace Timbrature
+{
+    public interface ILodingPageService
+    {
+        /// <summary>
+        /// The page to use may be passed in. It defaults to null.
+        /// </summary>
+        void InitLoadingPage(ContentPage loadingIndicatorPage = null);
+        void ShowLoadingPage();
+        void HideLoadingPage();
+    }
+}
