@@ -128,7 +128,7 @@ namespace Timbrature
             {
                 var wsdata = new WsData();
                 wsdata.AddOrUpdate("Timbrature", FunzioniSync.getRecordsDaSincronizzare(
-                                                              Models.Timbrature.NOME_TABELLA));
+                                                              Models.Timbrature.NOME_TABELLA).Result);
                 
                 WsData ret = null;
                 // The upload goes to whichever server passed the check.

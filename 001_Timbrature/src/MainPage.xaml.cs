@@ -1093,9 +1093,10 @@ namespace Timbrature
             await Task<WsData>.Run(() =>
             {
                 WsData sendData = new WsData();
-                sendData.AddOrUpdate("VarchiAccesso", FunzioniSync.getRecordsDaSincronizzare(VarchiAccesso.NOME_TABELLA));
-                sendData.AddOrUpdate("Timbrature", FunzioniSync.getRecordsDaSincronizzare(Models.Timbrature.NOME_TABELLA));
-                sendData.AddOrUpdate("IntegrazioneTimbrature", FunzioniSync.getRecordsDaSincronizzare(IntegrazioneTimbrature.NOME_TABELLA));
+                sendData.AddOrUpdate("VarchiAccesso", FunzioniSync.getRecordsDaSincronizzare(VarchiAccesso.NOME_TABELLA).Result);
+                sendData.AddOrUpdate("Timbrature", FunzioniSync.getRecordsDaSincronizzare(Models.Timbrature.NOME_TABELLA).Result);
+                sendData.AddOrUpdate("IntegrazioneTimbrature", FunzioniSync.getRecordsDaSincronizzare(IntegrazioneTimbrature.NOME_TABELLA).Result);
+                sendData.AddOrUpdate("Rimborsi", FunzioniSync.getRecordsDaSincronizzare(Rimborsi.NOME_TABELLA).Result);
                 WsData result;
                 if (serverUp)
                 {

@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using Timbrature.Models;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Timbrature.Droid.AndroidImplementation))]
 namespace Timbrature.Droid
 {
 	/// <summary>

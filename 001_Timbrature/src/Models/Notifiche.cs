@@ -389,7 +389,7 @@ namespace Timbrature.Models
 
             }
 
-            if (max_count >= 20) return now.AddDays(-5);
+            if (!giornoLavorativo) return now.AddDays(-5);
 
             return result;
 

@@ -131,6 +131,17 @@ namespace Timbrature.Models
             }
             return false;
         }
+
+        /// <summary>
+        /// The list that IsList recognises, as rows: a JArray is converted, a List&lt;WsData&gt; is
+        /// returned as it is.
+        /// </summary>
+        internal List<WsData> GetList(string key)
+        {
+            if (this[key] is Newtonsoft.Json.Linq.JArray)
+                return ((Newtonsoft.Json.Linq.JArray)this[key]).ToObject<List<WsData>>();
+            return (List<WsData>)this[key];
+        }
         #endregion
     }
 
