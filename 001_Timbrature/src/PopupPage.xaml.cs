@@ -152,12 +152,7 @@ namespace Timbrature
         /// </summary>
         private async Task salvaVarco(VarchiAccesso varco)
         {
-            if (string.IsNullOrWhiteSpace(nome.Text))
-            {
-                await DisplayAlert("", "Inserisci il nome del punto di accesso.", "OK");
-                return;
-            }
-            varco.nome = nome.Text.Trim();
+            varco.nome = nome.Text;
             varco.idVarco = await varco.GetNextIndex(VarchiAccesso.NOME_TABELLA);
             await App.Database.InsertRecord(varco);
             azzera();

@@ -19,6 +19,11 @@ namespace Timbrature.Tests
                 scena.Configura();
                 scena.Cmd("wifi Ufficio aa:bb:cc:dd:ee:01");
                 scena.Cmd("gps 45.0703 7.6869");
+                scena.Cmd("network off");
+                Assert.Contains("\"Connessione internet assente.\"", scena.Cmd("tap btnTimbraIngresso"));
+                scena.Cmd("answer OK");
+                scena.Cmd("network on");
+                Assert.Empty(scena.Tabella("Timbrature"));
                 scena.Cmd("tap btnTimbraIngresso");
 
                 // The day's row reached the server with the access point, and the calendar shows it.
