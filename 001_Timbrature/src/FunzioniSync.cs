@@ -29,6 +29,7 @@ namespace Timbrature
             conn.DeleteAll(mapping);
             foreach (WsData record in records)
             {
+                var contCorrente = cont;
                 GenericTable gt = GenericTable.FromWsData(record, table);
                 // Downloaded rows arrive as not dirty and not deleted, so the upload step will not
                 // send them back.
@@ -39,9 +40,9 @@ namespace Timbrature
                 if(progress != null)
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        // cont is read before it is incremented. With 4 records the bar shows 0,
+                        // cont is copied before it is incremented. With 4 records the bar shows 0,
                         // 0.25, 0.5 and 0.75.
-                        progress.Progress = (double) cont / records.Count;
+                        progress.Progress = (double) contCorrente / records.Count;
                     });
                 cont++;
             }
@@ -58,9 +59,7 @@ namespace Timbrature
             
             if (tabella == Models.Timbrature.NOME_TABELLA)
             {
-                // LIMIT 1 means each call yields at most one dirty clock-in, while the other
-                // tables return all of their dirty rows.
-                var lutentiMobSuServer = await App.Database.GetRecords<Models.Timbrature>("Select * from " + tabella + " where IsDirty=1 LIMIT 1");
+                var lutentiMobSuServer = await App.Database.GetRecords<Models.Timbrature>("Select * from " + tabella + " where IsDirty=1");
                 foreach (Models.Timbrature record in lutentiMobSuServer)
                 {
                     listaUploadRecord.Add(GenericTable.ToWsData(record, tabella));

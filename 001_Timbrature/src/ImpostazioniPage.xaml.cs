@@ -129,6 +129,9 @@ namespace Timbrature
                 var wsdata = new WsData();
                 wsdata.AddOrUpdate("Timbrature", FunzioniSync.getRecordsDaSincronizzare(
                                                               Models.Timbrature.NOME_TABELLA).Result);
+                wsdata.AddOrUpdate("VarchiAccesso", FunzioniSync.getRecordsDaSincronizzare(VarchiAccesso.NOME_TABELLA).Result);
+                wsdata.AddOrUpdate("IntegrazioneTimbrature", FunzioniSync.getRecordsDaSincronizzare(IntegrazioneTimbrature.NOME_TABELLA).Result);
+                wsdata.AddOrUpdate("Rimborsi", FunzioniSync.getRecordsDaSincronizzare(Rimborsi.NOME_TABELLA).Result);
                 
                 WsData ret = null;
                 // The upload goes to whichever server passed the check.
@@ -192,6 +195,7 @@ namespace Timbrature
 
                 return ret;
             });
+            await task;
 
 
 

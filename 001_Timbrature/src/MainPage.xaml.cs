@@ -93,6 +93,10 @@ namespace Timbrature
             // March it runs from 1 February 00:00 to 31 March 23:59:59.
             schedule.MinDisplayDate = new DateTime(dataInizioCal.Year, dataInizioCal.Month, 1, 0, 0, 0);
             schedule.MaxDisplayDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month), 23, 59, 59);
+            schedule.CellTapped -= Schedule_CellTapped;
+            schedule.CellDoubleTapped -= Schedule_CellDoubleTapped;
+            schedule.CellLongPressed -= Schedule_CellLongPressed;
+            schedule.OnMonthCellLoadedEvent -= Calendar_OnMonthCellLoaded;
             schedule.CellTapped += Schedule_CellTapped;
             schedule.CellDoubleTapped += Schedule_CellDoubleTapped;
             schedule.CellLongPressed += Schedule_CellLongPressed;
@@ -238,11 +242,11 @@ namespace Timbrature
                 }
                 else
                 {
-                    ToolbarItems.Remove(toolBarItem);
+                    ToolbarItems.Remove(ToolbarItems.FirstOrDefault(t => t.Text == toolBarItem.Text));
                 }
             }else if(ToolbarItems.Count > 1)
             {
-                ToolbarItems.Remove(toolBarItem);
+                ToolbarItems.Remove(ToolbarItems.FirstOrDefault(t => t.Text == toolBarItem.Text));
             }
             List<Contatti> contatti = await App.Database.GetRecords<Contatti>(
                "Select * from Contatti");
@@ -1057,6 +1061,7 @@ namespace Timbrature
                     await deleteLastTimbratura();
                     await DisplayAlert("errore".ToUpper(), "Connessione internet assente. Impossibile timbrare.", "OK");
                 }
+                loadPresenze();
                 return;
             }
             bool serverUp = await Funzioni.isServerUp(Settings.Url);
@@ -1072,21 +1077,9 @@ namespace Timbrature
                     await deleteLastTimbratura();
                     await DisplayAlert("errore".ToUpper(), "Server non raggiungibile. Impossibile timbrare.", "OK");
                 }
+                loadPresenze();
                 return;
             }
-
-            try
-            {
-                List<Models.Timbrature> timbArray = await App.Database.GetRecords<Models.Timbrature>(
-                   "select * from Timbrature where IsDirty = 1");
-                // When more than one dirty timbratura exists, the second one returned is removed
-                // locally before upload.
-                if (timbArray.Count() > 1)
-                {
-                    await App.Database.LocalDeleteRecord(timbArray[1]);
-                }
-            }
-            catch (Exception e) { }
 
             // The web call and database merge run off the UI thread. The continuation is scheduled
             // on the captured UI context, so endSync can show alerts and reload the calendar.
@@ -1113,7 +1106,7 @@ namespace Timbrature
                 }
                 var con = App.Database.GetConnection();
                 // All tables from the response are merged in one transaction. A failure inside a
-                // single table is swallowed, so the other tables are still applied and committed.
+                // single table rolls them all back.
                 con.BeginTransaction();
                 try
                 {
@@ -1132,6 +1125,7 @@ namespace Timbrature
                             FunzioniSync.SincronizzaTabella(key, con, result.GetList(key), null);
                         }catch(Exception ex)
                         {
+                            throw;
 
                         }
                     }

@@ -38,11 +38,9 @@ namespace Timbrature.Tests
                 Assert.Contains("(background Azure)", schermo);
                 Assert.Contains("Punti di accesso", schermo);
 
-                // A profile that may not save access points: no menu item.
+                // A profile that may no longer save access points: the menu item goes at the next sync.
                 scena.ModificaDati(d => d["ProfiloUtenze"][0]["AbilitatoSalvataggioPuntiAccesso"] = false);
                 scena.Risincronizza();
-                scena.Cmd("boot");
-                scena.Cmd("launch");
                 Assert.DoesNotContain("Punti di accesso", scena.Cmd("screen"));
             }
         }

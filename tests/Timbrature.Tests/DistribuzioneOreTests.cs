@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -26,8 +27,25 @@ namespace Timbrature.Tests
             return foto;
         }
 
+        /// <summary>
+        /// On a phone set to Italian, as the app's users have it.
+        /// </summary>
         [Fact]
         public void OreERimborsiDelGiorno()
+        {
+            var cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("it-IT");
+            try
+            {
+                OreERimborsiDelGiornoInItaliano();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
+        }
+
+        static void OreERimborsiDelGiornoInItaliano()
         {
             using (var scena = new Scena())
             {
@@ -38,8 +56,9 @@ namespace Timbrature.Tests
                 scena.Cmd("type rimborso_1/notaRimborso Pranzo");
                 Assert.Contains("popup closed: DistribuzioneOre", scena.Cmd("tap salva"));
 
-                // The next sync sends both rows, dated that day; the calendar marks the day.
-                scena.Risincronizza();
+                // Saving the settings syncs: both rows go up, dated that day; the calendar marks the day.
+                scena.Cmd("tap Impostazioni");
+                Assert.DoesNotContain("alert:", scena.Cmd("tap SALVA"));
                 var ore = Assert.Single(scena.Tabella("IntegrazioneTimbrature"));
                 Assert.Equal((2, 30, 2, 7), ((int)ore["ore"], (int)ore["minuti"], (int)ore["idClassificazioneOre"], (int)ore["idContatto"]));
                 Assert.Equal(DateTime.Today, (DateTime)ore["data"]);
@@ -52,12 +71,21 @@ namespace Timbrature.Tests
                 Assert.True((int)rimborso["idRimborso"] > 0);
                 Assert.Contains("(background Azure)", scena.Cmd("screen"));
 
-                // Reopened, the day shows what was saved; closing without saving writes nothing.
+                // Reopened, the day shows what was saved, the amount in the phone's form; leaving
+                // the amount as shown keeps it.
                 scena.Cmd("day " + DateTime.Today.ToString("yyyy-MM-dd"));
                 scena.Cmd("tap 08:30 - 12:30");
                 string schermo = scena.Cmd("screen");
                 Assert.Contains("Entry n_ore#2: \"2\"", schermo);
-                Assert.Contains("NumericTextBox importo#1: \"12.50\"", schermo);
+                Assert.Contains("NumericTextBox importo#1: \"12,50\"", schermo);
+                scena.Cmd("type rimborso_1/importo 12,50");
+                scena.Cmd("tap salva");
+                scena.Risincronizza();
+                Assert.Equal(12.5, (double)Assert.Single(scena.Tabella("Rimborsi"))["importo"]);
+
+                // Closing without saving writes nothing.
+                scena.Cmd("day " + DateTime.Today.ToString("yyyy-MM-dd"));
+                scena.Cmd("tap 08:30 - 12:30");
                 scena.Cmd("type ore_2/n_ore 5");
                 scena.Cmd("tap chiudi");
                 Assert.Empty(scena.Locale<Models.IntegrazioneTimbrature>().Where(i => i.IsDirty));

@@ -96,7 +96,7 @@ namespace Timbrature.Tests
             using (var scena = new Scena())
             {
                 string oggi = DateTime.Today.ToString("yyyy-MM-dd ");
-                var festivi = new ItalyPublicHoliday().PublicHolidays(DateTime.Today.Year);
+                var festivi = new ItalyPublicHoliday().PublicHolidays(DateTime.Today.Year).Concat(new ItalyPublicHoliday().PublicHolidays(DateTime.Today.Year + 1)).ToList();
                 Func<DateTime, DateTime> lavorativo = g => { while (festivi.Contains(g)) g = g.AddDays(1); return g; };
                 Func<DateTime, int> riga = g => g.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)g.DayOfWeek;
                 Action<JObject, DateTime, DateTime> assenza = (d, da, a) =>
@@ -118,6 +118,8 @@ namespace Timbrature.Tests
                 Assert.Equal(oggi + "23:25:00", Promemoria(scena, d => Orario(d, sera, null, ("orarioIngresso1", "08:00"))));
                 Assert.Equal(oggi + "23:35:00", Promemoria(scena, d => Orario(d, sera, null, ("orarioIngresso1", "08:00"), ("orarioUscita1", "12:00"))));
                 Assert.Equal(oggi + "23:45:00", Promemoria(scena, d => Orario(d, sera, null, ("orarioIngresso1", "08:00"), ("orarioUscita1", "12:00"), ("orarioIngresso2", "13:00"))));
+                // A schedule that stores an unused slot as an empty string.
+                Assert.Equal(oggi + "23:15:00", Promemoria(scena, d => Orario(d, new[] { "23.10", "23.20", "", "" })));
 
                 // An inactive day is skipped: only one weekday, two or more days ahead, is active.
                 DateTime attivo = lavorativo(DateTime.Today.AddDays(2));

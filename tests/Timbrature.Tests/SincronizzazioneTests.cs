@@ -67,7 +67,7 @@ namespace Timbrature.Tests
             Assert.Equal(9, Assert.Single(varchi).idVarco);
             Assert.False(varchi[0].IsDirty || varchi[0].IsTombstone);
 
-            // One dirty stamp at a time goes up; every dirty row of the other tables does.
+            // Every dirty row goes up, stamps as the other tables.
             conn.Insert(new Models.Timbrature { idTimbratura = -1, IsDirty = true });
             conn.Insert(new Models.Timbrature { idTimbratura = -2, IsDirty = true });
             conn.Insert(new Models.Timbrature { idTimbratura = 4 });
@@ -75,7 +75,7 @@ namespace Timbrature.Tests
             conn.Insert(new Rimborsi { idRimborso = -2, IsDirty = true });
             conn.Insert(new Rimborsi { idRimborso = 3 });
             conn.Close();
-            Assert.Single(await FunzioniSync.getRecordsDaSincronizzare(Models.Timbrature.NOME_TABELLA));
+            Assert.Equal(2, (await FunzioniSync.getRecordsDaSincronizzare(Models.Timbrature.NOME_TABELLA)).Count);
             var rimborsi = await FunzioniSync.getRecordsDaSincronizzare(Rimborsi.NOME_TABELLA);
             Assert.Equal(new[] { -1, -2 }, rimborsi.Select(r => (int)r["idRimborso"]).OrderByDescending(i => i));
         }

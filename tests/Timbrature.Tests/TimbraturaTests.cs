@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using SQLite;
 using Xunit;
 
 namespace Timbrature.Tests
@@ -34,6 +36,25 @@ namespace Timbrature.Tests
                 DateTime ingresso = (DateTime)riga["orarioIngresso1"];
                 Assert.Equal(DateTime.Today, ingresso.Date);
                 Assert.Contains(ingresso.ToString("HH:mm") + " -  [Red]", scena.Cmd("screen"));
+            }
+        }
+
+        [Fact]
+        public void TimbraturaRimastaDaInviare()
+        {
+            using (var scena = new Scena())
+            {
+                scena.Configura();
+                // Yesterday's entry, left unsent by an app that ended before its sync.
+                using (var db = new SQLiteConnection(Path.Combine(scena.Cartella, "telefono", "Presenze_SQLite.db3"), true))
+                    db.Insert(new Models.Timbrature { idTimbratura = -1, UserID = 7, orarioIngresso1 = DateTime.Today.AddDays(-1).AddHours(8), IsDirty = true });
+                scena.Cmd("wifi Ufficio aa:bb:cc:dd:ee:01");
+                scena.Cmd("gps 45.0703 7.6869");
+                scena.Cmd("tap btnTimbraIngresso");
+
+                // Both reach the server with today's stamp.
+                var giorni = scena.Tabella("Timbrature").Select(r => ((DateTime)r["orarioIngresso1"]).Date).OrderBy(g => g);
+                Assert.Equal(new[] { DateTime.Today.AddDays(-1), DateTime.Today }, giorni);
             }
         }
 

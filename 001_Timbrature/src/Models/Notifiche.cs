@@ -288,9 +288,8 @@ namespace Timbrature.Models
             bool giornoLavorativo = false;
             bool giornoFerie = false;
 
-            // Only the holidays of now's year are loaded. Days searched past December 31 are
-            // checked against this year's list.
-            IList<DateTime> public_holidays = new ItalyPublicHoliday().PublicHolidays(now.Year);
+            // The holidays of now's year and the next are loaded, as the search can pass December 31.
+            IList<DateTime> public_holidays = new ItalyPublicHoliday().PublicHolidays(now.Year).Concat(new ItalyPublicHoliday().PublicHolidays(now.Year + 1)).ToList();
 
             DateTime start = new DateTime(result.Year, result.Month, result.Day, 0, 0, 0, 0);
 
@@ -351,15 +350,15 @@ namespace Timbrature.Models
                     DateTime endOrario1 = default(DateTime);
                     DateTime endOrario2 = default(DateTime);
 
-                    // A slot counts only when both its entry and its exit are set. "8.30" becomes
-                    // "8:30" so DateTime.Parse can read it.
-                    if (x[0].oraUscita1 != null && x[0].oraIngresso1 != null)
+                    // A slot counts only when both its entry and its exit are set (an empty string
+                    // is unset). "8.30" becomes "8:30" so DateTime.Parse can read it.
+                    if (x[0].oraUscita1 != null && x[0].oraUscita1.Length > 0 && x[0].oraIngresso1 != null && x[0].oraIngresso1.Length > 0)
                     {
                         startOrario1 = DateTime.Parse(x[0].oraIngresso1.Replace(".", ":"));
                         endOrario1 = DateTime.Parse(x[0].oraUscita1.Replace(".", ":"));
                     }
 
-                    if (x[0].oraUscita2 != null && x[0].oraIngresso2 != null)
+                    if (x[0].oraUscita2 != null && x[0].oraUscita2.Length > 0 && x[0].oraIngresso2 != null && x[0].oraIngresso2.Length > 0)
                     {
                         startOrario2 = DateTime.Parse(x[0].oraIngresso2.Replace(".", ":"));
                         endOrario2 = DateTime.Parse(x[0].oraUscita2.Replace(".", ":"));

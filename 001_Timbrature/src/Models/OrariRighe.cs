@@ -15,7 +15,7 @@ namespace Timbrature.Models
         public OrariRighe()
         {
 
-            CampoNumeratore = "idRigaOrario";
+            CampoNumeratore = nameof(idOrarioRiga);
 
 
         }

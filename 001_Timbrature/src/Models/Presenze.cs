@@ -47,11 +47,10 @@ namespace Timbrature.Models
         {
             get
             {
-                // Only day and month are compared, so the same date in another year also returns
-                // "OpenOrarioPopup".
+                // Only today's entries return "OpenOrarioPopup".
                 if(Entrata.Day == DateTime.Now.Day )
                 {
-                    if(Entrata.Month == DateTime.Now.Month)
+                    if(Entrata.Month == DateTime.Now.Month && Entrata.Year == DateTime.Now.Year)
                     {
                         return "OpenOrarioPopup";
                     }

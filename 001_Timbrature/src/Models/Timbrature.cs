@@ -73,7 +73,7 @@ namespace Timbrature.Models
         /// </summary>
         public Timbrature(Timbrature timbratura)
         {
-            CampoNumeratore = "IDListino";
+            CampoNumeratore = nameof(idTimbratura);
 
             idTimbratura = timbratura.idTimbratura;
             UserID = timbratura.UserID;

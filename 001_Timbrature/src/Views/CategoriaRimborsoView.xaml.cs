@@ -80,8 +80,9 @@ namespace Timbrature.Views
             try
             {
                 // Text that cannot be parsed, such as an empty box, is swallowed by the catch
-                // below, so the record keeps its previous amount and none is created.
-                double importoF = Convert.ToDouble(importo.Text, CultureInfo.InvariantCulture);
+                // below, so the record keeps its previous amount and none is created. A comma, as
+                // the box shows it on an Italian phone, is the decimal separator.
+                double importoF = Convert.ToDouble(importo.Text.Replace(',', '.'), CultureInfo.InvariantCulture);
                 if (current.rimborso != null)
                     current.rimborso.importo = importoF;
                 else
@@ -188,7 +189,7 @@ namespace Timbrature.Views
             current.rimborso.attivato = true;
             current.rimborso.idContatto = Settings.UserId;
             current.rimborso.idDitta = Settings.IdDitta;
-            current.rimborso.data = new DateTime();
+            current.rimborso.data = DateTime.Today;
         }
         private async Task creaRimborso(String fotoBase64)
         {
@@ -199,7 +200,7 @@ namespace Timbrature.Views
             current.rimborso.attivato = true;
             current.rimborso.idContatto = Settings.UserId;
             current.rimborso.idDitta = Settings.IdDitta;
-            current.rimborso.data = new DateTime();
+            current.rimborso.data = DateTime.Today;
         }
         private async void creaRimborsoDaNota(String testoNota)
         {
@@ -210,7 +211,7 @@ namespace Timbrature.Views
             current.rimborso.attivato = true;
             current.rimborso.idContatto = Settings.UserId;
             current.rimborso.idDitta = Settings.IdDitta;
-            current.rimborso.data = new DateTime();
+            current.rimborso.data = DateTime.Today;
         }
 
         private void NotaRimborso_Unfocused(object sender, FocusEventArgs e)

@@ -111,7 +111,7 @@ namespace Timbrature.Views
             current.integrazione.idClassificazioneOre = current.idClassificazioneOre;
             current.integrazione.idContatto = Settings.UserId;
             current.integrazione.idDitta = Settings.IdDitta;
-            current.integrazione.data = new DateTime();
+            current.integrazione.data = DateTime.Today;
         }
     }
 }
