@@ -352,13 +352,13 @@ namespace Timbrature.Models
 
                     // A slot counts only when both its entry and its exit are set (an empty string
                     // is unset). "8.30" becomes "8:30" so DateTime.Parse can read it.
-                    if (x[0].oraUscita1 != null && x[0].oraUscita1.Length > 0 && x[0].oraIngresso1 != null && x[0].oraIngresso1.Length > 0)
+                    if (!string.IsNullOrEmpty(x[0].oraUscita1) && !string.IsNullOrEmpty(x[0].oraIngresso1))
                     {
                         startOrario1 = DateTime.Parse(x[0].oraIngresso1.Replace(".", ":"));
                         endOrario1 = DateTime.Parse(x[0].oraUscita1.Replace(".", ":"));
                     }
 
-                    if (x[0].oraUscita2 != null && x[0].oraUscita2.Length > 0 && x[0].oraIngresso2 != null && x[0].oraIngresso2.Length > 0)
+                    if (!string.IsNullOrEmpty(x[0].oraUscita2) && !string.IsNullOrEmpty(x[0].oraIngresso2))
                     {
                         startOrario2 = DateTime.Parse(x[0].oraIngresso2.Replace(".", ":"));
                         endOrario2 = DateTime.Parse(x[0].oraUscita2.Replace(".", ":"));
