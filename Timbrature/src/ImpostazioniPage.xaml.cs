@@ -94,8 +94,8 @@ namespace Timbrature
             }
 
 
-            DependencyService.Get<ILodingPageService>().InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
-            DependencyService.Get<ILodingPageService>().ShowLoadingPage();
+            DependencyService.Get<ILoadingPageService>().InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
+            DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
 
 
             // The main server is preferred, and the backup is probed only when the main one does
@@ -111,7 +111,7 @@ namespace Timbrature
             if (!serverUp && !server2Up)
             {
                 // This exit path also hides the overlay that was shown above.
-                DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                DependencyService.Get<ILoadingPageService>().HideLoadingPage();
                 await DisplayAlert("errore".ToUpper(), "Server non raggiungibili", "OK");
                 return;
             }
@@ -199,7 +199,7 @@ namespace Timbrature
 
 
 
-            DependencyService.Get<ILodingPageService>().HideLoadingPage();
+            DependencyService.Get<ILoadingPageService>().HideLoadingPage();
 
             ((App)Xamarin.Forms.Application.Current).setMainPage();//ritorna a home
 

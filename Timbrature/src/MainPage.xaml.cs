@@ -117,18 +117,18 @@ namespace Timbrature
                 // The loading service may be showing more than one overlay, so it is hidden
                 // several times before a new one is created. Errors from hiding are ignored.
                 for (var i = 0; i < 5; i++)
-                    DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                    DependencyService.Get<ILoadingPageService>().HideLoadingPage();
             } catch (Exception e) { }
-            DependencyService.Get<ILodingPageService>()
+            DependencyService.Get<ILoadingPageService>()
                 .InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
-            DependencyService.Get<ILodingPageService>().ShowLoadingPage();
+            DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
             // In the normal path, Sincronizza leads to loadPresenze through endSync, which fills
             // the calendar.
             await Sincronizza(false); 
             try
             {
                 for (var i = 0; i < 10; i++)
-                    DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                    DependencyService.Get<ILoadingPageService>().HideLoadingPage();
             } catch (Exception e) { }
         }
 
@@ -425,9 +425,9 @@ namespace Timbrature
                 await DisplayAlert("", "Connessione internet assente.", "OK");
                 return;
             }
-            DependencyService.Get<ILodingPageService>()
+            DependencyService.Get<ILoadingPageService>()
                 .InitLoadingPage(new LoadingIndicatorPage1("Connessione al server..."));
-            DependencyService.Get<ILodingPageService>().ShowLoadingPage();
+            DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
             // The secondary server is probed only when the primary does not answer. Sincronizza
             // probes again and uses whichever server answers there.
             bool serverUp = await Funzioni.isServerUp(Settings.Url);
@@ -436,7 +436,7 @@ namespace Timbrature
             {
                 serverSecondarioUp = await Funzioni.isServerUp(Settings.Url2);
             }
-            DependencyService.Get<ILodingPageService>().HideLoadingPage();
+            DependencyService.Get<ILoadingPageService>().HideLoadingPage();
             if (!serverUp && !serverSecondarioUp)
             {
                 await DisplayAlert("errore".ToUpper(), "Server non raggiungibili, controlla la connessione o l'indirizzo del server.", "OK");
@@ -488,10 +488,10 @@ namespace Timbrature
             bool GPS_CONNESSIONE = false;
             if (!WIFIConnessione)
             {
-                DependencyService.Get<ILodingPageService>().InitLoadingPage(new LoadingIndicatorPage1("In attesa del segnale gps..."));
-                DependencyService.Get<ILodingPageService>().ShowLoadingPage();
+                DependencyService.Get<ILoadingPageService>().InitLoadingPage(new LoadingIndicatorPage1("In attesa del segnale gps..."));
+                DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
                 GPS_CONNESSIONE = await this.CheckGps();
-                DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                DependencyService.Get<ILoadingPageService>().HideLoadingPage();
             }
             if (!WIFIConnessione && !GPS_CONNESSIONE)
             {
@@ -766,13 +766,13 @@ namespace Timbrature
             if (aggiornato)
             {
                 aggiornato = false;
-                DependencyService.Get<ILodingPageService>()
+                DependencyService.Get<ILoadingPageService>()
                 .InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
-                DependencyService.Get<ILodingPageService>().ShowLoadingPage();
+                DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
                 await Sincronizza(true); 
                 try
                 {
-                    DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                    DependencyService.Get<ILoadingPageService>().HideLoadingPage();
                 } catch(Exception e) { }
                 try
                 {
@@ -803,13 +803,13 @@ namespace Timbrature
             if (aggiornato)
             {
                 aggiornato = false;
-                DependencyService.Get<ILodingPageService>()
+                DependencyService.Get<ILoadingPageService>()
                 .InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
-                DependencyService.Get<ILodingPageService>().ShowLoadingPage();
+                DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
                 await Sincronizza(true);
                 try
                 {
-                    DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                    DependencyService.Get<ILoadingPageService>().HideLoadingPage();
                 } catch (Exception e) { } 
                 try
                 {
@@ -1161,7 +1161,7 @@ namespace Timbrature
             {
                 try {
                     for (var i = 0; i < 5; i++)
-                        DependencyService.Get<ILodingPageService>().HideLoadingPage();
+                        DependencyService.Get<ILoadingPageService>().HideLoadingPage();
                 } catch (Exception e) { }
                 await DisplayAlert("", result.Errore, "OK");
                 // An exact match on this server message disables the user. Other errors keep the

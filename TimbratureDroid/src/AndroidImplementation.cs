@@ -27,7 +27,7 @@ namespace Timbrature.Droid
 	/// Android side of several Forms service interfaces. The loading dialog is built once and
 	/// reused for every later show and hide.
 	/// </summary>
-	public class AndroidImplementation : INativeFunctions, ILodingPageService, ILocSettings, INotificationService, IGeolocator
+	public class AndroidImplementation : INativeFunctions, ILoadingPageService, ILocSettings, INotificationService, IGeolocator
 	{
 		private Android.Views.View _nativeView;
 		private Android.App.Dialog _dialog;

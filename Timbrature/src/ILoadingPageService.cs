@@ -2,7 +2,7 @@ using Xamarin.Forms;
 
 namespace Timbrature
 {
-    public interface ILodingPageService
+    public interface ILoadingPageService
     {
         /// <summary>
         /// The page to use may be passed in. It defaults to null.
