@@ -94,7 +94,7 @@ namespace Timbrature
             }
 
 
-            DependencyService.Get<ILoadingPageService>().InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
+            DependencyService.Get<ILoadingPageService>().InitLoadingPage(new LoadingIndicatorPage("Loading..."));
             DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
 
 

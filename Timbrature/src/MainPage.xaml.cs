@@ -120,7 +120,7 @@ namespace Timbrature
                     DependencyService.Get<ILoadingPageService>().HideLoadingPage();
             } catch (Exception e) { }
             DependencyService.Get<ILoadingPageService>()
-                .InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
+                .InitLoadingPage(new LoadingIndicatorPage("Loading..."));
             DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
             // In the normal path, Sincronizza leads to loadPresenze through endSync, which fills
             // the calendar.
@@ -426,7 +426,7 @@ namespace Timbrature
                 return;
             }
             DependencyService.Get<ILoadingPageService>()
-                .InitLoadingPage(new LoadingIndicatorPage1("Connessione al server..."));
+                .InitLoadingPage(new LoadingIndicatorPage("Connessione al server..."));
             DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
             // The secondary server is probed only when the primary does not answer. Sincronizza
             // probes again and uses whichever server answers there.
@@ -488,7 +488,7 @@ namespace Timbrature
             bool GPS_CONNESSIONE = false;
             if (!WIFIConnessione)
             {
-                DependencyService.Get<ILoadingPageService>().InitLoadingPage(new LoadingIndicatorPage1("In attesa del segnale gps..."));
+                DependencyService.Get<ILoadingPageService>().InitLoadingPage(new LoadingIndicatorPage("In attesa del segnale gps..."));
                 DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
                 GPS_CONNESSIONE = await this.CheckGps();
                 DependencyService.Get<ILoadingPageService>().HideLoadingPage();
@@ -767,7 +767,7 @@ namespace Timbrature
             {
                 aggiornato = false;
                 DependencyService.Get<ILoadingPageService>()
-                .InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
+                .InitLoadingPage(new LoadingIndicatorPage("Loading..."));
                 DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
                 await Sincronizza(true); 
                 try
@@ -804,7 +804,7 @@ namespace Timbrature
             {
                 aggiornato = false;
                 DependencyService.Get<ILoadingPageService>()
-                .InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
+                .InitLoadingPage(new LoadingIndicatorPage("Loading..."));
                 DependencyService.Get<ILoadingPageService>().ShowLoadingPage();
                 await Sincronizza(true);
                 try

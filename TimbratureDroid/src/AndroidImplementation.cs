@@ -133,7 +133,7 @@ namespace Timbrature.Droid
 			// was current at that moment.
 			if (!_isInitialized)
 			{
-				this.InitLoadingPage(new LoadingIndicatorPage1("Loading..."));
+				this.InitLoadingPage(new LoadingIndicatorPage("Loading..."));
 			}
 			_dialog.Show();
 		}

@@ -4,12 +4,12 @@ using Xamarin.Forms.Xaml;
 namespace Timbrature
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class LoadingIndicatorPage1 : ContentPage
+    public partial class LoadingIndicatorPage : ContentPage
     {
         /// <summary>
         /// The message passed in replaces the default label text on the overlay.
         /// </summary>
-        public LoadingIndicatorPage1(string messaggio = "Loading...")
+        public LoadingIndicatorPage(string messaggio = "Loading...")
         {
             InitializeComponent();
             loading.Text = messaggio;
