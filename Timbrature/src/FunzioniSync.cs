@@ -59,8 +59,8 @@ namespace Timbrature
             
             if (tabella == Models.Timbrature.NOME_TABELLA)
             {
-                var lutentiMobSuServer = await App.Database.GetRecords<Models.Timbrature>("Select * from " + tabella + " where IsDirty=1");
-                foreach (Models.Timbrature record in lutentiMobSuServer)
+                var records = await App.Database.GetRecords<Models.Timbrature>("Select * from " + tabella + " where IsDirty=1");
+                foreach (Models.Timbrature record in records)
                 {
                     listaUploadRecord.Add(GenericTable.ToWsData(record, tabella));
                 }
@@ -68,8 +68,8 @@ namespace Timbrature
 
             if (tabella == VarchiAccesso.NOME_TABELLA)
             {
-                var lutentiMobSuServer = await App.Database.GetRecords<VarchiAccesso>("Select * from " + tabella + " where IsDirty=1");
-                foreach (VarchiAccesso record in lutentiMobSuServer)
+                var records = await App.Database.GetRecords<VarchiAccesso>("Select * from " + tabella + " where IsDirty=1");
+                foreach (VarchiAccesso record in records)
                 {
                     listaUploadRecord.Add(GenericTable.ToWsData(record,tabella));
                 }

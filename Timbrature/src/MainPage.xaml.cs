@@ -17,7 +17,7 @@ namespace Timbrature
     {
         private double latitudine;
         private double longitudine;
-        private PopupPage _loginPopup;
+        private PopupPage _puntiAccessoPopup;
         private DistribuzioneOre _orarioPopup;
         private ObservableCollection<Presenze> presenze { get; set; }
         private ObservableCollection<Models.Timbrature> timbrature { get; set; }
@@ -42,7 +42,7 @@ namespace Timbrature
 
             InitializeComponent();
             NavigationPage.SetBackButtonTitle(this, "Indietro");
-            _loginPopup = new PopupPage();
+            _puntiAccessoPopup = new PopupPage();
             switch (Device.RuntimePlatform)
             {
                 case Device.iOS:
@@ -221,12 +221,12 @@ namespace Timbrature
                 Text = "Punti di accesso",
                 Command = new Command(async () =>
                 {
-                    _loginPopup.Disappearing += (senderP, eP) =>
+                    _puntiAccessoPopup.Disappearing += (senderP, eP) =>
                     {
                         setPopupAttivi(false);
                     };
                     setPopupAttivi(true);
-                    await PopupNavigation.Instance.PushAsync(_loginPopup, true);
+                    await PopupNavigation.Instance.PushAsync(_puntiAccessoPopup, true);
                 }),
                 Order = ToolbarItemOrder.Secondary,
                 Priority = 1,
@@ -1007,7 +1007,7 @@ namespace Timbrature
 
         private async void NewAccessPoint_Activated(object sender, EventArgs e)
         {
-            await PopupNavigation.Instance.PushAsync(_loginPopup, true);
+            await PopupNavigation.Instance.PushAsync(_puntiAccessoPopup, true);
         }
 
         public async void OpenOrarioPopup(object sender, EventArgs e)

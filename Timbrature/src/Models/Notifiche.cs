@@ -315,10 +315,10 @@ namespace Timbrature.Models
                 if (dayOfWeek == 0) dayOfWeek = 7;
 
                 // Ho l'elenco dei giorni lavorativi
-                List<OrariRighe> x = new List<OrariRighe>();
+                List<OrariRighe> orario_giorno = new List<OrariRighe>();
                 try
                 {
-                    x = await App.Database.GetRecords<OrariRighe>("Select * from OrariRighe Where attivo = 1 and idOrarioRiga = " + dayOfWeek);
+                    orario_giorno = await App.Database.GetRecords<OrariRighe>("Select * from OrariRighe Where attivo = 1 and idOrarioRiga = " + dayOfWeek);
                 }
                 catch (Exception) { return now.AddDays(-10); }
 
@@ -338,7 +338,7 @@ namespace Timbrature.Models
 
 
                 // Ho almeno un giorno lavorativo e non sono in ferie e non è un festivo
-                if (x.Count > 0 && giornoFerie == false && !public_holidays.Contains(check_time))
+                if (orario_giorno.Count > 0 && giornoFerie == false && !public_holidays.Contains(check_time))
                 {
 
                     //---------------------------------------------------------------------
@@ -352,16 +352,16 @@ namespace Timbrature.Models
 
                     // A slot counts only when both its entry and its exit are set (an empty string
                     // is unset). "8.30" becomes "8:30" so DateTime.Parse can read it.
-                    if (!string.IsNullOrEmpty(x[0].oraUscita1) && !string.IsNullOrEmpty(x[0].oraIngresso1))
+                    if (!string.IsNullOrEmpty(orario_giorno[0].oraUscita1) && !string.IsNullOrEmpty(orario_giorno[0].oraIngresso1))
                     {
-                        startOrario1 = DateTime.Parse(x[0].oraIngresso1.Replace(".", ":"));
-                        endOrario1 = DateTime.Parse(x[0].oraUscita1.Replace(".", ":"));
+                        startOrario1 = DateTime.Parse(orario_giorno[0].oraIngresso1.Replace(".", ":"));
+                        endOrario1 = DateTime.Parse(orario_giorno[0].oraUscita1.Replace(".", ":"));
                     }
 
-                    if (!string.IsNullOrEmpty(x[0].oraUscita2) && !string.IsNullOrEmpty(x[0].oraIngresso2))
+                    if (!string.IsNullOrEmpty(orario_giorno[0].oraUscita2) && !string.IsNullOrEmpty(orario_giorno[0].oraIngresso2))
                     {
-                        startOrario2 = DateTime.Parse(x[0].oraIngresso2.Replace(".", ":"));
-                        endOrario2 = DateTime.Parse(x[0].oraUscita2.Replace(".", ":"));
+                        startOrario2 = DateTime.Parse(orario_giorno[0].oraIngresso2.Replace(".", ":"));
+                        endOrario2 = DateTime.Parse(orario_giorno[0].oraUscita2.Replace(".", ":"));
                     }
 
                     // An active row with no complete slot is not a working day, so the search
