@@ -65,8 +65,8 @@ namespace Timbrature
             }
         }
 
-        //1 = TimbraUscita
-        //2 = TimbraIngresso
+        //1 = TimbraIngresso
+        //2 = TimbraUscita
         protected override async void OnAppearing()
         {
             base.OnAppearing();
@@ -386,8 +386,7 @@ namespace Timbrature
                 ready = true;
 
             schedule.IsVisible = true;
-            // Despite the comment above OnAppearing, 1 runs a clock-in and 2 a clock-out. The flag
-            // is reset afterwards, so the automatic stamp happens once.
+            // The flag is reset afterwards, so the automatic stamp happens once.
             if (autoTimbratura == 1)
             {
                 timbraIngresso();
