@@ -237,9 +237,8 @@ namespace Timbrature.Droid
 			builder.SetSound(alarmSound);
 			builder.SetVibrate(new long[] { 1000, 1000 });
 			builder.SetLights(Xamarin.Forms.Color.Red.ToAndroid(), 1, 1);
-			// 2 is NotificationCompat's maximum priority, which applies where channels don't
-			// exist.
-			builder.SetPriority(2);
+			// The maximum priority applies where channels don't exist.
+			builder.SetPriority(NotificationCompat.PriorityMax);
 			switch (Plugin.CurrentActivity.CrossCurrentActivity.Current.AppContext.Resources.Configuration.UiMode &
 					UiMode.NightMask)
 			{
@@ -258,7 +257,7 @@ namespace Timbrature.Droid
 			builder.SetSmallIcon(Resource.Drawable.logo_gol);
 
 			//Oreo notification channel
-			if ((int)Build.VERSION.SdkInt >= 0x1a)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				var channelId = $"{_packageName}.general";
 				var channel = new NotificationChannel(channelId, "General", NotificationImportance.Max);
@@ -311,7 +310,7 @@ namespace Timbrature.Droid
 			talvoTroNotification.Body = body;
 			talvoTroNotification.Id = id;
 			talvoTroNotification.NotifyTime = notifyTime;
-			talvoTroNotification.IconId = 2131165535;
+			talvoTroNotification.IconId = Resource.Drawable.logo_gol;
 
 			var serializedNotification = SerializeNotification(talvoTroNotification);
 
@@ -331,11 +330,11 @@ namespace Timbrature.Droid
 
 			// API 23+ may fire during idle. 21–22 fires exactly. Older versions may be delayed by
 			// the system.
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				alarmManager.SetAndAllowWhileIdle(AlarmType.RtcWakeup, millisec, sender);
 			}
-			else if ((int)Build.VERSION.SdkInt >= 21)
+			else if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
 			{
 				alarmManager.SetExact(AlarmType.RtcWakeup, millisec, sender);
 			}

@@ -27,8 +27,15 @@ namespace Android.OS
     {
         public static class VERSION
         {
-            public static int SdkInt => PhoneState.SdkInt;
+            public static BuildVersionCodes SdkInt => (BuildVersionCodes)PhoneState.SdkInt;
         }
+    }
+
+    public enum BuildVersionCodes
+    {
+        Lollipop = 21,
+        M = 23,
+        O = 26
     }
 
     [Flags]

@@ -15,6 +15,7 @@ namespace Android.Support.V4.App
     public static class NotificationCompat
     {
         public const int VisibilityPublic = 1;
+        public const int PriorityMax = 2;
 
         public class Builder
         {
