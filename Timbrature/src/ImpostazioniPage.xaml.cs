@@ -124,7 +124,7 @@ namespace Timbrature
                 Settings.DeviceId = await DependencyService.Get<INativeFunctions>().getDeviceId();
 
 
-            var task = Task.Run(() =>
+            await Task.Run(() =>
             {
                 var wsdata = new WsData();
                 wsdata.AddOrUpdate("Timbrature", FunzioniSync.getRecordsDaSincronizzare(
@@ -195,7 +195,6 @@ namespace Timbrature
 
                 return ret;
             });
-            await task;
 
 
 

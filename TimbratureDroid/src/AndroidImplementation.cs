@@ -180,8 +180,7 @@ namespace Timbrature.Droid
 
 		public async Task<string> getDeviceId()
 		{
-			var deviceId = await Task.Run(() => CrossDeviceInfo.Current.Id);
-			return deviceId;
+			return await Task.Run(() => CrossDeviceInfo.Current.Id);
 		}
 
 		public void OpenSettings()
@@ -381,8 +380,7 @@ namespace Timbrature.Droid
 
 		private AlarmManager GetAlarmManager()
 		{
-			var alarmManager = Android.App.Application.Context.GetSystemService(Context.AlarmService) as AlarmManager;
-			return alarmManager;
+			return Android.App.Application.Context.GetSystemService(Context.AlarmService) as AlarmManager;
 		}
 
 		private string SerializeNotification(TalvoTroNotification notification)

@@ -67,8 +67,7 @@ namespace Timbrature.Droid
       using (StringReader stringReader = new StringReader(notificationString))
       using (XmlReader xmlReader = XmlReader.Create(stringReader, settings))
       {
-        var notification = (TalvoTroNotification)xmlSerializer.Deserialize(xmlReader);
-        return notification;
+        return (TalvoTroNotification)xmlSerializer.Deserialize(xmlReader);
       }
     }
 
